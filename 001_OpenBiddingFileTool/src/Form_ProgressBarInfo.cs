@@ -4,7 +4,7 @@ using System.Net;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using System.Threading;
 
 namespace OpenBiddingFileTool
@@ -155,7 +155,7 @@ namespace OpenBiddingFileTool
                             if (TheSize < batchSize) batchSize = (int)TheSize;
                             objFileStream.Read(buffer, 0, batchSize);
                             TheSize -= batchSize;
-                            crc.Update(buffer, 0, batchSize);
+                            crc.Update(new ArraySegment<byte>(buffer, 0, batchSize));
                             SetTextMesssage(batchSize, ToInt32TheSIze, istep, pages, forTestLevelStep, iindex,forTestLevel);
                         }
 

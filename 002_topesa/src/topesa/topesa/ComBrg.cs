@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
-using NewtonsoftTopEsa.Json.Linq;
-using NewtonsoftTopEsa.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
 using TopCertKitLib;
 
 namespace topesa.topesa

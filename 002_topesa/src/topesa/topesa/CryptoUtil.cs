@@ -1,4 +1,4 @@
-using NewtonsoftTopEsa.Json.Linq;
+using Newtonsoft.Json.Linq;
 using System;
 
 namespace topesa.topesa

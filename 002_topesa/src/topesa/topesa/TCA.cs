@@ -30,7 +30,11 @@ namespace topesa.topesa
 		SHA256   = 9,
 		SHA1     = 10,
 		SM3      = 11,
-		MD5      = 12
+		MD5      = 12,
+		RSA_SIGN = 13,
+		SM2_SIGN = 14,
+		RSA_ENC  = 15,
+		SM2_KEY_EXC = 16
 	};
 
 	public class TCA
@@ -52,7 +56,7 @@ namespace topesa.topesa
 
 		public static void config(String config)
 		{
-			if (!tcu.verifyLic(NewtonsoftTopEsa.Json.Linq.JObject.Parse(config)["license"].ToString()))
+			if (!tcu.verifyLic(Newtonsoft.Json.Linq.JObject.Parse(config)["license"].ToString()))
 			{
 				throw new Exception("verify license failed !");
 			}
