@@ -362,12 +362,19 @@ namespace OpenBiddingFileTool
                     break;
                 case 2:
                     //打开进度框，解压缩
-                    UnCompress(downFileUrl, savePath);
+                    ZipClassInfo.FlagMessage fu = UnCompress(downFileUrl, savePath);
+                    DialogResultOk = fu.Flag.Equals(1);
+                    Meassage = fu.Msg;
                     break;
                 case 3:
                     //打开进度框，下载
                     DownLoadBiddingDoc();
                     break;
+            }
+            //完成后关闭进度框（压缩成功时已由SetTextMesssage关闭）
+            if (!this.IsDisposed)
+            {
+                this.Invoke(new MethodInvoker(this.Close));
             }
         }
 
