@@ -191,7 +191,7 @@ namespace topesa.topesa
 
             // Gives the bridge's boolean verdict; a malformed reply throws instead of returning
             // false.
-            return JObject.Parse(rawVerifyAck)["result"].Value<Boolean>();
+            return JObject.Parse(rawVerifyAck)["verifyResult"].Value<Boolean>();
         }
 
         public byte[] encryptP7(byte[] plainData)
@@ -262,8 +262,10 @@ namespace topesa.topesa
 
         public Boolean verify(DateTime date)
         {
-                // Returns false for every date.
-                return false;
+                // Both bounds are inclusive, as in CertSet.byValidity; the certificate must also be
+                // issued by the trusted CA that TCA.config set.
+                return DateTime.Compare(notBefore(), date) <= 0 && DateTime.Compare(date, notAfter()) <= 0
+                    && verifyUtil.verifyCert(this);
         }
 
         internal CertInfo getCertInfo()

@@ -61,6 +61,8 @@ namespace topesa.topesa
 				throw new Exception("verify license failed !");
 			}
 			topesa_CSharp.topesa.verifyUtil.setpolicy(null);
+			var trustCAConfig = new topesa_CSharp.topesa.TrustCAConfig(config);
+			topesa_CSharp.topesa.verifyUtil.setcacert(trustCAConfig.CaCertInfo.getB64Cert());
 		}
 	}
 }

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using topesa.topesa;
@@ -29,14 +30,13 @@ namespace topesa_CSharp.topesa
 
         public static void setcacert(String b64CaCert)
         {
+            verifyUtil.caCertInfo = CertInfo.CertInfoByB64(b64CaCert);
         }
 
         public static Boolean verifyCert(Certificate cert)
         {
-                // The serial number is read but the result is not used; the method returns false
-                // for every certificate.
-                cert.serialNumber();
-                return false;
+                // The control checks that the trusted CA issued and signed the certificate.
+                return JObject.Parse(ComBrg.verifyCert(cert.toBase64(), caCertInfo.getB64Cert()))["result"].Value<Boolean>();
         }
 
     }
