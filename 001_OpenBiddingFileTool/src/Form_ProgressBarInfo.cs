@@ -259,6 +259,7 @@ namespace OpenBiddingFileTool
 
                 }
 
+                s.Close();
                 s = new ZipInputStream(File.OpenRead(FileToUpCompress));
                 fileName = string.Empty;
                 while ((entry = s.GetNextEntry()) != null)
@@ -427,7 +428,7 @@ namespace OpenBiddingFileTool
                 DialogResultOk = true;
             }
                 #endregion
-            catch (WebException ex)
+            catch (System.Exception ex)
             {
                 MessageBox.Show(ex.Message);
             }

@@ -290,7 +290,7 @@ namespace TopCertKitLib
 				signer.BlockUpdate(plain, 0, plain.Length);
 				return verifyReply(signer.VerifySignature(sig), cert);
 			}
-			CmsSignedData sd = ((int)req["verifyOption"] & 0x01) != 0
+			CmsSignedData sd = ((int)req["verifyOption"] & 0x02) == 0
 				? new CmsSignedData(sig)
 				: new CmsSignedData(new CmsProcessableByteArray(unb64(req["plainInParam"])), sig);
 			SignerInformation si = sd.GetSignerInfos().GetSigners().First();

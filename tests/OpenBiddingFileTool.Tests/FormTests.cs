@@ -109,16 +109,32 @@ namespace OpenBiddingFileTool.Tests
                 ctx.Response.ContentLength64 = served.Length;
                 ctx.Response.OutputStream.Write(served, 0, served.Length);
                 ctx.Response.Close();
+                ctx = listener.GetContext();
+                ctx.Response.SendChunked = true;
+                ctx.Response.OutputStream.Write(served, 0, served.Length);
+                ctx.Response.Close();
             });
             server.Start();
 
             string target = Path.Combine(dir, "招标文件.doc");
             Form_ProgressBarInfo form = Run(new Form_ProgressBarInfo("", target, "http://127.0.0.1:" + port + "/doc", 3));
-            server.Join(10000);
-            listener.Close();
-
             Assert.True(form.DialogResultOk);
             Assert.Equal(served, File.ReadAllBytes(target));
+
+            // Without a content length the download fails in a message box on the worker thread; dismiss it.
+            form = new Form_ProgressBarInfo("", Path.Combine(dir, "chunked.doc"), "http://127.0.0.1:" + port + "/doc", 3);
+            using (var dismiss = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                dismiss.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x != form).ToList())
+                        box.BeginInvoke(new MethodInvoker(box.Close));
+                };
+                dismiss.Start();
+                Assert.False(Run(form).DialogResultOk);
+            }
+            server.Join(10000);
+            listener.Close();
         }
 
         [Fact]

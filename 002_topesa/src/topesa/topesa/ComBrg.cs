@@ -62,6 +62,7 @@ namespace topesa.topesa
 			writeBoolean(jw, "isEnc", isEnc);
 			writeStr(jw, "b64Key", key);
 			writeStr(jw, "b64IV", iv);
+			writeInt(jw, "algId", algId);
 			writeInt(jw, "inType", inType);
 			writeStr(jw, "inParam", inParam);
 			writeInt(jw, "outType", outType);

@@ -18,7 +18,7 @@ namespace topesa.topesa
 			var b64Key = System.Convert.ToBase64String(key);
 			var b64Iv = System.Convert.ToBase64String(iv);
 			var sdkAlg = tcu.tcaAlg2SDKAlg(alg);
-			var inType = ComBrg.IO_BIN | ComBrg.IO_FILE;
+			var inType = ComBrg.IO_B64 | ComBrg.IO_MSG;
 			var b64Src = System.Convert.ToBase64String(srcData);
 			var outType = ComBrg.IO_B64 | ComBrg.IO_MSG;
 			const string outParam = "noset";
@@ -38,7 +38,7 @@ namespace topesa.topesa
 			var outType = ComBrg.IO_BIN | ComBrg.IO_FILE;
 			var r = JObject.Parse(ComBrg.symm(b64Key, b64Iv, sdkAlg, inType, srcPath, outType, dstPath, true));
 
-			return true;
+			return r["result"] != null;
 		}
 
 		public static Boolean symmDec(byte[] key, byte[] iv, TcaAlg alg, String srcPath, String dstPath)
@@ -50,7 +50,7 @@ namespace topesa.topesa
 			var outType = ComBrg.IO_BIN | ComBrg.IO_FILE;
 			var r = JObject.Parse(ComBrg.symm(b64Key, b64Iv, sdkAlg, inType, srcPath, outType, dstPath, false));
 
-			return true;
+			return r["result"] != null;
 		}
 
 		public static Boolean symmDecFile2File(byte[] key, byte[] iv, TcaAlg alg, String srcPath, String dstPath)
@@ -62,7 +62,7 @@ namespace topesa.topesa
 			var outType = ComBrg.IO_BIN | ComBrg.IO_FILE;
 			var r = JObject.Parse(ComBrg.symm(b64Key, b64Iv, sdkAlg, inType, srcPath, outType, dstPath, false));
 
-			return true;
+			return r["result"] != null;
 		}
 	}
 }

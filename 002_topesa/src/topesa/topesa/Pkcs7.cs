@@ -48,7 +48,7 @@ namespace topesa.topesa
 		{
 			var b64p7 = System.Convert.ToBase64String(binPlain);
 			var j = JObject.Parse(ComBrg.verify("", false, true, 
-				1, ComBrg.VERIFYOPT_CERT_IN_P7, ComBrg.IO_MSG | ComBrg.IO_B64, this.b64Pkcs7, ComBrg.IO_MSG | ComBrg.IO_B64, b64p7));
+				1, ComBrg.VERIFYOPT_CONTEXT_IN_INPUT | ComBrg.VERIFYOPT_CERT_IN_P7, ComBrg.IO_MSG | ComBrg.IO_B64, this.b64Pkcs7, ComBrg.IO_MSG | ComBrg.IO_B64, b64p7));
 
 			if (!j["verifyResult"].Value<Boolean>())
 			{
