@@ -7,7 +7,7 @@ namespace example
 {
 	class Program
 	{
-		// dotnet run --project 002_topesa/example -- <config.json> <file>, with TOPCERTKIT_STORE set
+		// dotnet run --project topesa/example -- <config.json> <file>, with TOPCERTKIT_STORE set
 		static void Main(string[] args)
 		{
 			TCA.config(File.ReadAllText(args[0]));
