@@ -120,14 +120,14 @@ namespace topesa.topesa
 
         public CertSet forSign(string s)
         {
-            // The string argument is ignored. 128 is the bit that this mask uses for signing.
-            return byKeyUsage(128);
+            // The string argument is ignored.
+            return byKeyUsage(TCA.digitalSignature);
         }
 
         public CertSet forEncrypt(string s)
         {
-            // The string argument is ignored. 32 is the bit that this mask uses for encryption.
-            return byKeyUsage(32);
+            // The string argument is ignored.
+            return byKeyUsage(TCA.keyEncipherment);
         }
 
 

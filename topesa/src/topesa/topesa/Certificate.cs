@@ -110,11 +110,11 @@ namespace topesa.topesa
             // Any public key algorithm other than the exact string "RSA" is treated as SM2,
             // including unknown algorithms.
             TcaAlg tcaAlg = publicKeyAlg() == "RSA" ? TcaAlg.RSA_SIGN: TcaAlg.SM2_SIGN;
-            List<string> certChain = new List<string>();
+            List<string> certStoreNameArr = new List<string>();
             // The private key is looked up by certificate ID in the "MY" and "Address" system
             // stores, the same two stores listAllCerts reads.
-            certChain.Add("MY");
-            certChain.Add("Address");
+            certStoreNameArr.Add("MY");
+            certStoreNameArr.Add("Address");
 
             List<string> certId = new List<string>();
             certId.Add(certInfo.getCertId());
@@ -122,7 +122,7 @@ namespace topesa.topesa
             // Compared with signRaw, this call passes true in the second, fifth and sixth flags,
             // so the output is PKCS#7; includeContent picks attached or detached form. Input and
             // output are both Base64 messages.
-            String p7signData = ComBrg.sign(certChain,
+            String p7signData = ComBrg.sign(certStoreNameArr,
                                             certId,
                                             tcu.tcaAlg2SDKAlg(tcaAlg),
                                             false,
@@ -145,16 +145,16 @@ namespace topesa.topesa
         {
             string plainDataStr = Convert.ToBase64String(plainData);
             TcaAlg tcaAlg = publicKeyAlg() == "RSA" ? TcaAlg.RSA_SIGN : TcaAlg.SM2_SIGN;
-            List<string> certChain = new List<string>();
-            certChain.Add("MY");
-            certChain.Add("Address");
+            List<string> certStoreNameArr = new List<string>();
+            certStoreNameArr.Add("MY");
+            certStoreNameArr.Add("Address");
 
             List<string> certId = new List<string>();
             certId.Add(certInfo.getCertId());
 
             // All flags after the algorithm are false, so the bridge returns a bare signature, not
             // a PKCS#7 envelope.
-            String p7signData = ComBrg.sign(certChain,
+            String rawSignData = ComBrg.sign(certStoreNameArr,
                                             certId,
                                             tcu.tcaAlg2SDKAlg(tcaAlg),
                                             false,
@@ -167,8 +167,8 @@ namespace topesa.topesa
                                             ComBrg.IO_MSG | ComBrg.IO_B64,
                                             "noSet");
 
-            String p7SignDataStr = JObject.Parse(p7signData)["result"].ToString();
-            return Convert.FromBase64String(p7SignDataStr);
+            String rawSignDataStr = JObject.Parse(rawSignData)["result"].ToString();
+            return Convert.FromBase64String(rawSignDataStr);
         }
 
         public bool verifyRaw(byte[] binRawSign, byte[] plainData)
@@ -222,29 +222,29 @@ namespace topesa.topesa
 
             List<string> enCerts = new List<string>();
             enCerts.Add(certInfo.getB64Cert());
-            String encP7data = ComBrg.enc(enCerts,
+            String encData = ComBrg.enc(enCerts,
                                           tcu.tcaAlg2SDKAlg(tcaAlg),
                                           false,
                                           ComBrg.IO_MSG | ComBrg.IO_B64,
                                           plainDataStr,
                                           ComBrg.IO_MSG | ComBrg.IO_B64,
                                           "noSet");
-            return Convert.FromBase64String(JObject.Parse(encP7data)["result"].ToString());
+            return Convert.FromBase64String(JObject.Parse(encData)["result"].ToString());
         }
 
         public Byte[] decryptRaw(Byte[] binEncData)
         {
             String encDataStr = Convert.ToBase64String(binEncData);
-            List<string> certChain = new List<string>();
-            certChain.Add("MY");
-            certChain.Add("Address");
+            List<string> certStoreNameArr = new List<string>();
+            certStoreNameArr.Add("MY");
+            certStoreNameArr.Add("Address");
 
             List<string> certId = new List<string>();
             certId.Add(certInfo.getCertId());
 
             // Decrypting needs the private key, so the key is found by certificate ID in the
             // MY/Address stores, as in signing. The false flag matches raw encryption output.
-            string plainStr = ComBrg.dec(certChain,
+            string plainStr = ComBrg.dec(certStoreNameArr,
                                           certId,
                                           false,
                                           ComBrg.IO_MSG | ComBrg.IO_B64,

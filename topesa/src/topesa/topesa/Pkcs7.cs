@@ -46,9 +46,9 @@ namespace topesa.topesa
 
 		public Certificate verify(byte[] binPlain)
 		{
-			var b64p7 = System.Convert.ToBase64String(binPlain);
+			var b64Plain = System.Convert.ToBase64String(binPlain);
 			var j = JObject.Parse(ComBrg.verify("", false, true, 
-				1, ComBrg.VERIFYOPT_CONTEXT_IN_INPUT | ComBrg.VERIFYOPT_CERT_IN_P7, ComBrg.IO_MSG | ComBrg.IO_B64, this.b64Pkcs7, ComBrg.IO_MSG | ComBrg.IO_B64, b64p7));
+				1, ComBrg.VERIFYOPT_CONTEXT_IN_INPUT | ComBrg.VERIFYOPT_CERT_IN_P7, ComBrg.IO_MSG | ComBrg.IO_B64, this.b64Pkcs7, ComBrg.IO_MSG | ComBrg.IO_B64, b64Plain));
 
 			if (!j["verifyResult"].Value<Boolean>())
 			{
