@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Checksum;
 using System.Threading;
@@ -106,18 +107,17 @@ namespace OpenBiddingFileTool
             {
                 zipedFileName += ".tbgs";
             }
-            FileStream objFileStream = null; ;
+            FileStream objFileStream = null;
             try
             {
                 using (ZipOutputStream s = new ZipOutputStream(File.Create(zipedFileName)))
                 {
-                    int TestLevel = 9;
-                    s.SetLevel(TestLevel);
+                    s.SetLevel(Deflater.BEST_COMPRESSION);
                     Crc32 crc = new Crc32();
 
                     Hashtable hashtable = ZipClassInfo.GetAllFies(dirToZip);
                     //球压缩文件的数量
-                    int forTestLevel = hashtable.Count;
+                    int fileCount = hashtable.Count;
                     int iindex = 0;
 
                     #region
@@ -127,7 +127,7 @@ namespace OpenBiddingFileTool
                     #endregion
                     foreach (DictionaryEntry item in hashtable)
                     {
-                        int forTestLevelStep = 0;//压缩和解压当前压缩的文件继续下的文件总数 针对子目录和子文件
+                        int pass = 0;//1 计算校验和，2 写入压缩包
                         iindex++;
                         
                         int batchSize = 20480000;
@@ -137,18 +137,18 @@ namespace OpenBiddingFileTool
                         entry.DateTime = (DateTime)item.Value;
                         entry.Size = objFileStream.Length;
                         long TheSize = objFileStream.Length;
-                        int ToInt32TheSIze = Convert.ToInt32(TheSize);
+                        int fileSize = Convert.ToInt32(TheSize);
                         int pages = 0; //之后要拷贝多少页
 
-                        if (ToInt32TheSIze >= batchSize)
+                        if (fileSize >= batchSize)
                         {
-                            pages = ToInt32TheSIze / batchSize;
-                            if (ToInt32TheSIze % batchSize > 0) pages++;
+                            pages = fileSize / batchSize;
+                            if (fileSize % batchSize > 0) pages++;
                         }
 
                         int istep = 0;
                         crc.Reset();
-                        forTestLevelStep++;
+                        pass++;
                         while (TheSize > 0)
                         {
                             if (pages > 0) istep++;
@@ -156,7 +156,7 @@ namespace OpenBiddingFileTool
                             objFileStream.Read(buffer, 0, batchSize);
                             TheSize -= batchSize;
                             crc.Update(new ArraySegment<byte>(buffer, 0, batchSize));
-                            SetTextMesssage(batchSize, ToInt32TheSIze, istep, pages, forTestLevelStep, iindex,forTestLevel);
+                            SetTextMesssage(batchSize, fileSize, istep, pages, pass, iindex,fileCount);
                         }
 
                         entry.Crc = crc.Value;
@@ -164,7 +164,7 @@ namespace OpenBiddingFileTool
                         batchSize = 20480000;
                         TheSize = objFileStream.Length;
                         objFileStream.Seek(0, SeekOrigin.Begin);
-                        forTestLevelStep++;
+                        pass++;
                         istep = 0;
                         while (TheSize > 0)
                         {
@@ -173,7 +173,7 @@ namespace OpenBiddingFileTool
                             objFileStream.Read(buffer, 0, batchSize);
                             TheSize -= batchSize;
                             s.Write(buffer, 0, batchSize);
-                            SetTextMesssage(batchSize, ToInt32TheSIze, istep, pages, forTestLevelStep, iindex, forTestLevel);
+                            SetTextMesssage(batchSize, fileSize, istep, pages, pass, iindex, fileCount);
                         }
 
                         objFileStream.Close();
@@ -383,29 +383,28 @@ namespace OpenBiddingFileTool
         {
             Stream inStream = null;
             StreamReader objStreamReader=null; 
-            FileStream objFilestreamRead = null;
+            FileStream objFileStreamWrite = null;
             try
             {
-                WebClient webClient = new WebClient();
                 WebRequest myWebRequest = WebRequest.Create(downFileUrl);
                 WebResponse myWebResponse = myWebRequest.GetResponse();  //返回 WebResponse 类引用，使用该引用可以访问响应的结果。
                 long totalLength = myWebResponse.ContentLength;  //获取响应的字节长度。
                 inStream = myWebResponse.GetResponseStream(); //返回从 Internet 资源返回的数据流。
                 objStreamReader = new StreamReader(inStream);
                 byte[] buffer = new Byte[totalLength];
-                int offSet = buffer.Length;
+                int remaining = buffer.Length;
                 int streamSize = 0;
                 int count;
                 while (totalLength > 0)
                 {
-                    count = inStream.Read(buffer, streamSize, offSet);
+                    count = inStream.Read(buffer, streamSize, remaining);
 
                     if (count == 0)
                     {
                         break;
                     }
                     streamSize += count;
-                    offSet -= count;
+                    remaining -= count;
                 }
 
                 #region
@@ -423,8 +422,8 @@ namespace OpenBiddingFileTool
                             Directory.CreateDirectory(tempfilepath);
                     }
                 }
-                objFilestreamRead = new FileStream(savePath, FileMode.Create, FileAccess.Write);//savePath
-                objFilestreamRead.Write(buffer, 0, buffer.Length);
+                objFileStreamWrite = new FileStream(savePath, FileMode.Create, FileAccess.Write);//savePath
+                objFileStreamWrite.Write(buffer, 0, buffer.Length);
                 DialogResultOk = true;
             }
                 #endregion
@@ -438,8 +437,8 @@ namespace OpenBiddingFileTool
                     inStream.Close();
                 if (objStreamReader != null)
                     objStreamReader.Close();
-                if (objFilestreamRead != null)
-                    objFilestreamRead.Close();
+                if (objFileStreamWrite != null)
+                    objFileStreamWrite.Close();
             }
         }
 
